@@ -1,4 +1,3 @@
-using LiveCharts.Configurations;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.Windows.Documents;
 using System.Linq;
-using System.Runtime.Remoting.Contexts;
 
 namespace ZalnoVik
 {

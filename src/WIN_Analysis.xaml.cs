@@ -9,9 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ZalnoVik.Models;
 using LiveCharts;
-using LiveCharts.Configurations;
 using LiveCharts.Defaults;
-using LiveCharts.Helpers;
 using LiveCharts.Wpf;
 
 namespace ZalnoVik

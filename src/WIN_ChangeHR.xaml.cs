@@ -20,7 +20,7 @@ namespace ZalnoVik
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             var btn = (Button)sender;
-            // Tag comes from the XAML as a string "1" to "7". Setting DialogResult closes the
+            // Tag comes from the XAML as a string "0" to "6". Setting DialogResult closes the
             // dialog.
             this.HR_TargetNo = Convert.ToInt32(btn.Tag);
             this.DialogResult = true;

@@ -1,6 +1,4 @@
-using ZalnoVik.Common;
 using ZalnoVik.Models;
-using ZalnoVik.SPDataTableAdapters;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
@@ -16,21 +14,14 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using DbType = ZalnoVik.Models.DbType;
 using Timer = System.Timers.Timer;
 using System.Windows.Threading;
-using ZalnoVik.Comm.Ant;
 using System.Diagnostics;
 using System.Data.SQLite;
 using System.Xml.Serialization;
-using ZalnoVik.Comm.USB;
 using LiveCharts.Wpf;
 using LiveCharts;
-using LiveCharts.Wpf.Charts.Base;
-using ZalnoVik.SimulationClass;
 using System.ComponentModel;
-using ZalnoVik.Models.DB;
-using ZalnoVik.Reports.Datas;
 using NAudio.Wave;
 
 namespace ZalnoVik

@@ -11,11 +11,9 @@ namespace ZalnoVik
 
     using LiveCharts;
     using LiveCharts.Defaults;
-    using LiveCharts.Helpers;
     using LiveCharts.Wpf;
 
     using ZalnoVik.Models;
-    using ZalnoVik.MyForm;
 
     using Brushes = System.Windows.Media.Brushes;
     using Color = System.Windows.Media.Color;
