@@ -156,6 +156,7 @@ namespace ZalnoVik
 
         private void Check_DB()
         {
+            DatabaseContext.CreateIfMissing();
         }
 
         private void SetLanguageDictionary(String lang)
