@@ -232,8 +232,8 @@ namespace ZalnoVik
                             }
                             continue;
                         }
-                        // Guid values are written as their string form.
-                        if (v != null && v.GetType() == typeof(Guid))
+                        // Guid values are written as their string form into a string property.
+                        if (v != null && v.GetType() == typeof(Guid) && drProperty.PropertyType == typeof(string))
                         {
                             v = v.ToString();
                         }

@@ -262,7 +262,7 @@ namespace ZalnoVik
             string strFilename = fileDialog.FileName;
 
             IWorkbook workbook;
-            using (FileStream stream = new FileStream(strFilename, FileMode.Open, FileAccess.ReadWrite))
+            using (FileStream stream = new FileStream(strFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 if (Path.GetExtension(strFilename).ToLower() == ".xls")
                 {
@@ -289,9 +289,9 @@ namespace ZalnoVik
                 Member item = memberList[rowIndex - 1];
                 IRow row = sheet.GetRow(rowIndex);
 
-                // Reading stops at the first row whose ID cell is missing, is neither number nor
-                // text, or holds text that is not an integer.
-                ICell cell = row.GetCell(0); // ID_Number
+                // Reading stops at the first row that is empty or whose ID cell is missing, is
+                // neither number nor text, or holds text that is not an integer.
+                ICell cell = row?.GetCell(0); // ID_Number
                 if (cell == null)
                 {
                     break;
@@ -382,7 +382,7 @@ namespace ZalnoVik
 
             try
             {
-                DatabaseContext db = new DatabaseContext();
+                using DatabaseContext db = new DatabaseContext();
                 GSD_WorkoutM = new WORKOUT_M();
                 GSD_WorkoutM.PKEY = 0;
                 GSD_WorkoutM.CourseM_PKEY = GSD_CourseM.PKEY;
@@ -436,6 +436,7 @@ namespace ZalnoVik
             folderBrowserDialog.SelectedPath = System.Windows.Forms.Application.StartupPath;
             if (folderBrowserDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             {
+                folderBrowserDialog.Dispose();
                 return;
             }
 
@@ -448,7 +449,7 @@ namespace ZalnoVik
             folderBrowserDialog = null;
 
             List<WORKOUT_MEMBER> dataList;
-            DatabaseContext db = new DatabaseContext();
+            using DatabaseContext db = new DatabaseContext();
             dataList = db.WORKOUT_MEMBER.Where(r => r.WORKOUT_M_PKEY == workoutM.PKEY).ToList();
 
             string strFilename = GetExcelFilename2(path);
@@ -473,9 +474,19 @@ namespace ZalnoVik
                 }
             }
 
-            FileStream fs = new FileStream(strFilename, FileMode.Create);
-            workbook.Write(fs);
-            fs.Close();
+            try
+            {
+                using (FileStream fs = new FileStream(strFilename, FileMode.Create))
+                {
+                    workbook.Write(fs);
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                btnExportExcel.IsEnabled = true;
+                return;
+            }
 
             System.Windows.MessageBox.Show(COMFUCT.LanguageStr("ExportDone", ""));
             btnExportExcel.IsEnabled = true;
@@ -489,7 +500,7 @@ namespace ZalnoVik
         private void DoExportToExcel2(ISheet ws, WORKOUT_MEMBER workoutMember, string path, WORKOUT_M workoutM)
         {
             List<WORKOUT_D> list;
-            DatabaseContext db = new DatabaseContext();
+            using DatabaseContext db = new DatabaseContext();
             list = db.WORKOUT_D.Where(r => r.WORKOUT_M_PKEY == workoutM.PKEY)
                 .Where(r => r.ID_Number == workoutMember.ID_Number).OrderBy(r => r.ISEQ)
                 .ToList();
@@ -557,8 +568,8 @@ namespace ZalnoVik
 
                 if (item.Color != null)
                 {
-                    // With a pulse of 0 the HR zone is written as 0 whatever Color holds.
-                    if (item.Pulse.Value == 0)
+                    // With a pulse of 0, or none, the HR zone is written as 0 whatever Color holds.
+                    if (item.Pulse.GetValueOrDefault(0) == 0)
                     {
                         row.CreateCell(8).SetCellValue(0);
                     }
@@ -652,9 +663,10 @@ namespace ZalnoVik
                 }
             }
 
-            FileStream fs = new FileStream(strFilename, FileMode.Create);
-            workbook.Write(fs);
-            fs.Close();
+            using (FileStream fs = new FileStream(strFilename, FileMode.Create))
+            {
+                workbook.Write(fs);
+            }
         }
 
         /// <summary>
@@ -835,7 +847,7 @@ namespace ZalnoVik
         }
 
         /// <summary>
-        /// Runs on a worker thread so the 100 ms wait does not block the UI. CellEditEnding fires
+        /// Waits on a worker thread so the 100 ms wait does not block the UI. CellEditEnding fires
         /// before the edited value reaches the item, so the delay lets it land before TimerTimesp
         /// is read. isRefresh stays true until the UI update has run, and
         /// ListViewSource2_CurrentChanged ignores changes made meanwhile.
@@ -848,31 +860,33 @@ namespace ZalnoVik
             {
                 Thread.Sleep(100);
 
-                TimeSpan totTime = new TimeSpan();
-                for (int i = 0; i < GSD_CourstD_List.Count; i++)
-                {
-                    CourseD courseD = GSD_CourstD_List[i];
-
-                    // The first section starts at 00:00:00, and each later one starts one second
-                    // after the previous end. For sections of 00:03:00 and 00:02:00 this gives
-                    // "00:00:00~00:03:00" and "00:03:01~00:05:00". The hh format shows only the
-                    // hours component, so totals of 24 hours or more wrap.
-                    if (i == 0)
-                    {
-                        courseD.TimeLine = "00:00:00~" + courseD.TimerTimesp.ToString("hh\\:mm\\:ss");
-                        totTime = totTime.Add(courseD.TimerTimesp);
-                    }
-                    else
-                    {
-                        TimeSpan st = totTime.Add(new TimeSpan(0, 0, 1));
-                        totTime = totTime.Add(courseD.TimerTimesp);
-
-                        courseD.TimeLine = st.ToString("hh\\:mm\\:ss") + "~" + totTime.ToString("hh\\:mm\\:ss");
-                    }
-                }
-
+                // The timelines are worked out on the UI thread, where the grid edits and replaces
+                // the course list.
                 Dispatcher.Invoke(new Action(() =>
                 {
+                    TimeSpan totTime = new TimeSpan();
+                    for (int i = 0; i < GSD_CourstD_List.Count; i++)
+                    {
+                        CourseD courseD = GSD_CourstD_List[i];
+
+                        // The first section starts at 00:00:00, and each later one starts one
+                        // second after the previous end. For sections of 00:03:00 and 00:02:00
+                        // this gives "00:00:00~00:03:00" and "00:03:01~00:05:00". The hh format
+                        // shows only the hours component, so totals of 24 hours or more wrap.
+                        if (i == 0)
+                        {
+                            courseD.TimeLine = "00:00:00~" + courseD.TimerTimesp.ToString("hh\\:mm\\:ss");
+                            totTime = totTime.Add(courseD.TimerTimesp);
+                        }
+                        else
+                        {
+                            TimeSpan st = totTime.Add(new TimeSpan(0, 0, 1));
+                            totTime = totTime.Add(courseD.TimerTimesp);
+
+                            courseD.TimeLine = st.ToString("hh\\:mm\\:ss") + "~" + totTime.ToString("hh\\:mm\\:ss");
+                        }
+                    }
+
                     // Any exception from the grid refresh or the chart is swallowed, so a failure
                     // here leaves the grid or chart unchanged with no message.
                     try
@@ -1052,7 +1066,7 @@ namespace ZalnoVik
                 course1.TimerTimesp = sp;
 
                 RefreshDataGrid();
-                dataGrid2.CurrentItem = Key.Return;
+                dataGrid2.CurrentItem = course1;
             }
         }
 
@@ -1133,9 +1147,19 @@ namespace ZalnoVik
 
             }
 
-            FileStream fs = new FileStream(strFilename, FileMode.Create);
-            workbook.Write(fs);
-            fs.Close();
+            try
+            {
+                using (FileStream fs = new FileStream(strFilename, FileMode.Create))
+                {
+                    workbook.Write(fs);
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                btnSaveUser.IsEnabled = true;
+                return;
+            }
 
             System.Windows.MessageBox.Show(COMFUCT.LanguageStr("ExportDone", "Export Done."));
 

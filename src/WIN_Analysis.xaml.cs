@@ -36,8 +36,8 @@ namespace ZalnoVik
         }
 
         /// <summary>
-        /// Set when a draw starts and cleared only in the last dispatcher callback of DoDrawChart.
-        /// Requests that arrive meanwhile are dropped, not queued.
+        /// Set when a draw starts and cleared in the last dispatcher callback of DoDrawChart, or
+        /// when its read fails. Requests that arrive meanwhile are dropped, not queued.
         /// </summary>
         bool IsDrawChart = false;
 
@@ -90,7 +90,7 @@ namespace ZalnoVik
 
         private void InitDB()
         {
-            var db = new DatabaseContext();
+            using var db = new DatabaseContext();
 
             // Only riders of this session, ordered by ID_Number. This fixes the drop-down order
             // and the order passed to the comparison picker.
@@ -182,11 +182,24 @@ namespace ZalnoVik
         /// </summary>
         private void DoDrawChart(WORKOUT_MEMBER workoutMember)
         {
-            var db = new DatabaseContext();
+            using var db = new DatabaseContext();
 
-            this.GSD_WORKOUT_D_LIST = db.WORKOUT_D
-                    .Where(r => r.WORKOUT_M_PKEY == workoutMember.WORKOUT_M_PKEY && r.ID_Number == workoutMember.ID_Number)
-                    .OrderBy(r => r.ISEQ).ToList();
+            try
+            {
+                this.GSD_WORKOUT_D_LIST = db.WORKOUT_D
+                        .Where(r => r.WORKOUT_M_PKEY == workoutMember.WORKOUT_M_PKEY && r.ID_Number == workoutMember.ID_Number)
+                        .OrderBy(r => r.ISEQ).ToList();
+            }
+            catch (Exception ex)
+            {
+                // A failed read ends this draw, so the next request can draw again.
+                this.Dispatcher.Invoke(() =>
+                {
+                    IsDrawChart = false;
+                    MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                });
+                return;
+            }
 
             this.DispSummary(workoutMember);
 

@@ -27,7 +27,7 @@ namespace ZalnoVik
         private void Window_Initialized(object sender, EventArgs e)
         {
             //讀取課程主檔
-            var DB = new DatabaseContext();
+            using var DB = new DatabaseContext();
             var SQL = DB.CourseM.OrderBy(r => r.PKEY);  //讀取 CourseM
             int CccunterList = 0;  //記數從0開始  //紀錄計算CourseM幾筆資料由0開始
             var TableData = SQL.ToList();
@@ -37,6 +37,11 @@ namespace ZalnoVik
             {
                 for (int j = 0; j < 5; j++)
                 {
+                    // With fewer than ten rows in CourseM, only that many buttons are laid out.
+                    if (CccunterList >= TableData.Count)
+                    {
+                        break;
+                    }
                     //系統自動配置按鈕
                     Button btnAdd = new Button();
                     btnAdd.Style = (Style)Application.Current.Resources["ButtonStyle1"];
@@ -49,8 +54,7 @@ namespace ZalnoVik
                     btnAdd.SetValue(Grid.RowProperty, j);
                     btnAdd.FontSize = 18;
                     btnAdd.Margin = new Thickness(5);
-                    // Ten buttons take rows 0 to 9 in PKEY order, so CourseM must hold at least
-                    // ten rows.
+                    // The buttons take rows 0 to 9 in PKEY order.
                     btnAdd.Tag = TableData[CccunterList];
                     btnAdd.Content = TableData[CccunterList].CourseName;
                     btnAdd.Click += Btn_Click;
@@ -78,7 +82,7 @@ namespace ZalnoVik
             if (DialogMode == EDialogMode.Reader)
             {
                 // 查詢主功能表(CourseM)的明細功能表(CourseD)
-                var DB = new DatabaseContext();
+                using var DB = new DatabaseContext();
                 var SQL = DB.CourseD.Where(r => r.CourseM_PKEY == GSD_CourseM.PKEY).OrderBy(r => r.SECTION);
                 List<CourseD> CourseDs = SQL.ToList();
 
@@ -99,7 +103,7 @@ namespace ZalnoVik
                     // 若是寫入模式，取回DialogForm傳回的課程名稱改回CourseM.CourseName，然後存檔
                     GSD_CourseM.CourseName = DialogForm.GSD_CauseName; 
                     // 更新
-                    var DB = new DatabaseContext();
+                    using var DB = new DatabaseContext();
                     var SQL = DB.CourseM.Where(r=>r.PKEY==GSD_CourseM.PKEY).FirstOrDefault();
                     SQL.CourseName = GSD_CourseM.CourseName;
                     // 更新後一定要存檔

@@ -187,14 +187,15 @@ namespace ZalnoVik
                 }
             }
             // Unchecking by hand checks the next box so one always stays checked; unchecking
-            // ckLEVEL (3) wraps to ckWATT (0).
+            // ckLEVEL (3) wraps to ckWATT (0). isBusy is cleared first, so the next box's
+            // ck_Checked redraws the chart for it.
             idex0++;
             if (idex0 >= checkList.Count)
             {
                 idex0 = 0;
             }
-            checkList[idex0].IsChecked = true;
             this.isBusy = false;
+            checkList[idex0].IsChecked = true;
         }
 
 
@@ -265,7 +266,18 @@ namespace ZalnoVik
         /// </summary>
         private void Draw_Chart()
         {
-            Draw_HR_Chart();
+            try
+            {
+                // One draw at a time: a draw started meanwhile waits, then clears and draws again.
+                lock (this.checkList)
+                {
+                    Draw_HR_Chart();
+                }
+            }
+            catch (Exception ex)
+            {
+                this.Dispatcher.Invoke(() => MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error));
+            }
 
             this.IsDrawChart = false;
             this.Dispatcher.Invoke(new Action(delegate ()
@@ -280,7 +292,7 @@ namespace ZalnoVik
         /// </summary>
         private void Draw_HR_Chart()
         {
-            DatabaseContext dc = new DatabaseContext();
+            using DatabaseContext dc = new DatabaseContext();
             // The bound collections are cleared on the UI thread before new series are added.
             this.Dispatcher.Invoke(new Action(delegate ()
             {

@@ -27,7 +27,10 @@ namespace ZalnoVik
             folderBrowserDialog.ShowNewFolderButton = true;
             folderBrowserDialog.SelectedPath = System.Windows.Forms.Application.StartupPath;
             if (folderBrowserDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            {
+                folderBrowserDialog.Dispose();
                 return;
+            }
             // Disabled before the loop because DoEvents below pumps messages, and a second click
             // could otherwise start another export mid-run.
             btnExportExcel.IsEnabled = false;
@@ -101,9 +104,10 @@ namespace ZalnoVik
 
             // FileMode.Create would overwrite, but GetExcelFilename only returns a path that did
             // not exist when checked.
-            FileStream sw = new FileStream(filename, FileMode.Create);
-            workbook.Write(sw);
-            sw.Close();
+            using (FileStream sw = new FileStream(filename, FileMode.Create))
+            {
+                workbook.Write(sw);
+            }
         }
 
         /// <summary>
