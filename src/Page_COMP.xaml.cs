@@ -119,6 +119,11 @@ namespace ZalnoVik
                 {
                     if (GSD_MemberList[member_idx].ID_Number.Equals(pmember.ID_Number))
                     {
+                        // Until InitDB has made this member's lists, there is no chart to add to.
+                        if (this.Pulse_Values[member_idx] == null)
+                        {
+                            break;
+                        }
                         // Graph update
                         // 1. Add new value
                         this.Pulse_Values[member_idx].Add(pmember.Pulse.GetValueOrDefault(0));

@@ -142,28 +142,29 @@ namespace ZalnoVik
             if (maxValue  <mValue6) maxValue = mValue6;
 
             // The scale is truncated to a whole number. With a maximum of 30, 1000/30 = 33.3
-            // becomes 33, so the largest bar reaches 30·33/1000 = 99% of gridHeight.
+            // becomes 33, so the largest bar reaches 30·33/1000 = 99% of barHeight above the
+            // label strip.
             double unit = (int)(1000 / maxValue);
             // For example, with gridHeight 240, barHeight 200 and a maximum of 50 (unit 20), a
-            // value of 25 gives 200 − 240·0.025·20 = 80 px of top margin.
-            double margin = barHeight - (gridHeight * (mValue1 / 1000) * unit);
+            // value of 25 gives 200 − 200·0.025·20 = 100 px of top margin.
+            double margin = barHeight - (barHeight * (mValue1 / 1000) * unit);
             // Caps the margin so a bar is never shorter than the 40 px label strip.
             if (margin > barHeight) margin = barHeight;
 
             bar_1.Margin = new Thickness(10, margin, 10, 0);
-            margin = barHeight - (gridHeight * (mValue2 / 1000) * unit);
+            margin = barHeight - (barHeight * (mValue2 / 1000) * unit);
             if (margin > barHeight) margin = barHeight;
             bar_2.Margin = new Thickness(10, margin, 10, 0);
-            margin = barHeight - (gridHeight * (mValue3 / 1000) * unit);
+            margin = barHeight - (barHeight * (mValue3 / 1000) * unit);
             if (margin > barHeight) margin = barHeight;
             bar_3.Margin = new Thickness(10, margin, 10, 0);
-            margin = barHeight - (gridHeight * (mValue4 / 1000) * unit);
+            margin = barHeight - (barHeight * (mValue4 / 1000) * unit);
             if (margin > barHeight) margin = barHeight;
             bar_4.Margin = new Thickness(10, margin, 10, 0);
-            margin = barHeight - (gridHeight * (mValue5 / 1000) * unit);
+            margin = barHeight - (barHeight * (mValue5 / 1000) * unit);
             if (margin > barHeight) margin = barHeight;
             bar_5.Margin = new Thickness(10, margin, 10, 0);
-            margin = barHeight - (gridHeight * (mValue6 / 1000) * unit);
+            margin = barHeight - (barHeight * (mValue6 / 1000) * unit);
             if (margin > barHeight) margin = barHeight;
             bar_6.Margin = new Thickness(10, margin, 10,0);
         }

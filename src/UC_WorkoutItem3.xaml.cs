@@ -72,6 +72,7 @@ namespace ZalnoVik
             RPM = 0;
             WATT = 0;
             Distance = 0;
+            SPEED = 0;
             Calories = 0;
             Time = null;
             Color = null;
@@ -101,7 +102,7 @@ namespace ZalnoVik
             IS_SAVE_DB = IsSaveDB;
             DispMode = dispMode;
 
-            DatabaseContext def = new DatabaseContext();
+            using DatabaseContext def = new DatabaseContext();
 
             // ISEQ order becomes the chart's x order.
             var items = def.WORKOUT_D.Where(r => r.WORKOUT_M_PKEY == GSD_WorkoutM.PKEY && r.ID_Number== id_Number).OrderBy(r => r.ISEQ).ToList();
@@ -464,7 +465,7 @@ namespace ZalnoVik
 
             try
             {
-                DatabaseContext def = new DatabaseContext();
+                using DatabaseContext def = new DatabaseContext();
                 // TS is truncated to whole seconds and must have a value.
                 WORKOUT_D workoutD = new WORKOUT_D
                 {

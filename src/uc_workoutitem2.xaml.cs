@@ -34,6 +34,7 @@ namespace ZalnoVik
             this.WATT = 0;
             // Time, Distance and SPEED have no label here; they are only stored.
             this.Distance = 0;
+            this.SPEED = 0;
             this.Calories = 0;
             this.Time = null;
             this.Color = null;

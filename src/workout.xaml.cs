@@ -203,9 +203,13 @@ namespace ZalnoVik
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            // This also cancels the loops when the window closes some other way. The session time
-            // is written to the database only by BtnClose_Click.
+            // This also cancels the loops and stops the TCP listener when the window closes some
+            // other way. The session time is written to the database only by BtnClose_Click.
             cts.Cancel();
+            if (tcpListener != null)
+            {
+                tcpListener.Stop();
+            }
         }
 
 
@@ -579,8 +583,7 @@ namespace ZalnoVik
             while (!token.IsCancellationRequested)
             {
                 TimeSpan ts = stopwatch.Elapsed;
-                // Here the stopwatch restarts on every decoded packet, so the sweep runs only
-                // after 60 s without a valid packet. The serial loop sweeps every 60 s regardless.
+                // Every 60 s the pages drop riders that stopped sending, as in the serial loop.
                 if (ts.TotalSeconds > 60)
                 {
                     stopwatch.Stop();
@@ -607,7 +610,6 @@ namespace ZalnoVik
                     if (sucess)
                     {
                         DecodeData(str_data);
-                        stopwatch.Restart();
                     }
 
                     Thread.Sleep(1);
@@ -948,12 +950,12 @@ namespace ZalnoVik
                         isDispScreen2 = workoutScreen2.DispData(member);
                     }
                 }
-                else
+                else if (IS_DISP_PAGE_COMP)
                 {
                     isDispScreen2 = true;
                 }
-                // A new member is registered only when a second screen exists, the comparison page
-                // is hidden, and neither screen displayed the member.
+                // A new member is registered only when the comparison page is hidden and neither
+                // screen displayed the member.
                 if (!(IsDispSuccess || isDispScreen2))
                 {
                     AddItemList(member);
@@ -1005,7 +1007,7 @@ namespace ZalnoVik
 
             // Only TOTAL_TIME is written back, found by PKEY. If the record is missing, the save
             // is skipped.
-            DatabaseContext context = new DatabaseContext();
+            using DatabaseContext context = new DatabaseContext();
             WORKOUT_M record = context.WORKOUT_M.Where(r => r.PKEY == GSD_WorkoutM.PKEY).FirstOrDefault();
             if (record != null)
             {
