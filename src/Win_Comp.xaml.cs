@@ -58,7 +58,7 @@ namespace ZalnoVik
         /// <summary>
         /// 차트 그리기 갯수
         /// </summary>
-        private int chart0;
+        private int checkedCount;
 
         /// <summary>
         /// 체크박스스 모음
@@ -127,7 +127,7 @@ namespace ZalnoVik
         {
             // Counted before the isBusy check, so every Checked event adds one; a redraw starts
             // only once the count passes 1.
-            this.chart0++;
+            this.checkedCount++;
             // Setting IsChecked on the other boxes raises their events at once; this flag stops
             // ck_UnChecked from re-checking a box during that pass.
             if (this.isBusy == true)
@@ -146,19 +146,19 @@ namespace ZalnoVik
             }
             this.isBusy = false;
 
-            if (this.chart0 > 1)
+            if (this.checkedCount > 1)
             {
-                int idex0 = 0;
+                int index = 0;
                 // If nothing is checked, index 0 (WATT) is used.
                 for (int i = 0; i < checkList.Count; i++)
                 {
                     if (checkList[i].IsChecked == true)
                     {
-                        idex0 = i;
+                        index = i;
                         break;
                     }
                 }
-                SELECT_COMP_VALUE = (COMP_VALUE)idex0;
+                SELECT_COMP_VALUE = (COMP_VALUE)index;
                 Task.Run(() => { Draw_Chart(); });
             }
         }
@@ -177,25 +177,25 @@ namespace ZalnoVik
             }
             this.isBusy = true;
             var ck = sender as CheckBox;
-            int idex0 = 0;
+            int index = 0;
             for (int i = 0; i < checkList.Count; i++)
             {
                 if (checkList[i] == ck)
                 {
-                    idex0 = i;
+                    index = i;
                     break;
                 }
             }
             // Unchecking by hand checks the next box so one always stays checked; unchecking
             // ckLEVEL (3) wraps to ckWATT (0). isBusy is cleared first, so the next box's
             // ck_Checked redraws the chart for it.
-            idex0++;
-            if (idex0 >= checkList.Count)
+            index++;
+            if (index >= checkList.Count)
             {
-                idex0 = 0;
+                index = 0;
             }
             this.isBusy = false;
-            checkList[idex0].IsChecked = true;
+            checkList[index].IsChecked = true;
         }
 
 
@@ -216,16 +216,16 @@ namespace ZalnoVik
 
             this.IsDrawChart = true;
 
-            int idex0 = 0;
+            int index = 0;
             for (int i = 0; i < checkList.Count; i++)
             {
                 if (checkList[i].IsChecked == true)
                 {
-                    idex0 = i;
+                    index = i;
                     break;
                 }
             }
-            SELECT_COMP_VALUE = (COMP_VALUE)idex0;
+            SELECT_COMP_VALUE = (COMP_VALUE)index;
 
             Task.Run(() => { Draw_Chart(); });
         }
@@ -308,7 +308,7 @@ namespace ZalnoVik
 
             foreach (var workoutMember in GSD_MEMBER_LIST)
             {
-                var chcarValues1 = new ChartValues<ObservablePoint>();
+                var chartValues1 = new ChartValues<ObservablePoint>();
 
                 var data2 = data1.Where(r => r.ID_Number == workoutMember.ID_Number).ToList();
                 var cnt = data2.Count;
@@ -322,12 +322,12 @@ namespace ZalnoVik
                     var _cnt = data2.Where(r => r.Color == iHR_ZONE && r.Pulse > 0).Count();
                     // Percent to one decimal: 50 of 200 rows gives 25.0.
                     double val = Math.Round(_cnt / (double)(cnt) * 100.0, 1);
-                    chcarValues1.Add(new ObservablePoint(iHR_ZONE, val));
+                    chartValues1.Add(new ObservablePoint(iHR_ZONE, val));
                 }
                 // Line points are placed by position, so rows must be in ISEQ order to read as
                 // time.
                 var data3 = data1.Where(r => r.ID_Number == workoutMember.ID_Number).OrderBy(r => r.ISEQ).ToList();
-                var chcarValues2 = new ChartValues<double>();
+                var chartValues2 = new ChartValues<double>();
                 foreach (var row in data3)
                 {
                     double v = 0;
@@ -351,14 +351,14 @@ namespace ZalnoVik
                     {
                         v = row.LEVEL ?? 0;
                     }
-                    chcarValues2.Add(v);
+                    chartValues2.Add(v);
                 }
                 this.Dispatcher.Invoke(new Action(delegate ()
                 {
                     SeriesCollection.Add(new ColumnSeries
                     {
                         Title = workoutMember.UserName,
-                        Values = chcarValues1,
+                        Values = chartValues1,
                         Fill = BColors[workoutMember.NO ?? 0],
                         MaxColumnWidth = 60,
                         FontSize = 18,
@@ -376,7 +376,7 @@ namespace ZalnoVik
                         Title = workoutMember.UserName,
                         DataLabels = false,
                         PointGeometry = null,
-                        Values = chcarValues2
+                        Values = chartValues2
                     });
 
                     // The title follows the checked box's text through the enum index.
@@ -416,12 +416,12 @@ namespace ZalnoVik
                 rtb.Render(GRID_TOP);
 
                 // JPEG keeps no transparency; GRID_TOP's white background fills the image.
-                System.Windows.Media.Imaging.JpegBitmapEncoder pngImage = new System.Windows.Media.Imaging.JpegBitmapEncoder();
-                pngImage.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
+                System.Windows.Media.Imaging.JpegBitmapEncoder encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder();
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
 
                 using (System.IO.Stream stream = File.Create(d.FileName))
                 {
-                    pngImage.Save(stream);
+                    encoder.Save(stream);
                 }
             }
             d.Dispose();
