@@ -29,7 +29,7 @@ namespace ZalnoVik
             //讀取課程主檔
             using var DB = new DatabaseContext();
             var SQL = DB.CourseM.OrderBy(r => r.PKEY);  //讀取 CourseM
-            int CccunterList = 0;  //記數從0開始  //紀錄計算CourseM幾筆資料由0開始
+            int Counter = 0;  //記數從0開始  //紀錄計算CourseM幾筆資料由0開始
             var TableData = SQL.ToList();
             
             myButtonGrid.Children.Clear();
@@ -38,7 +38,7 @@ namespace ZalnoVik
                 for (int j = 0; j < 5; j++)
                 {
                     // With fewer than ten rows in CourseM, only that many buttons are laid out.
-                    if (CccunterList >= TableData.Count)
+                    if (Counter >= TableData.Count)
                     {
                         break;
                     }
@@ -55,10 +55,10 @@ namespace ZalnoVik
                     btnAdd.FontSize = 18;
                     btnAdd.Margin = new Thickness(5);
                     // The buttons take rows 0 to 9 in PKEY order.
-                    btnAdd.Tag = TableData[CccunterList];
-                    btnAdd.Content = TableData[CccunterList].CourseName;
+                    btnAdd.Tag = TableData[Counter];
+                    btnAdd.Content = TableData[Counter].CourseName;
                     btnAdd.Click += Btn_Click;
-                    CccunterList = CccunterList + 1;
+                    Counter = Counter + 1;
                 }
             }
         }        
@@ -101,11 +101,11 @@ namespace ZalnoVik
                 if (DialogForm.ShowDialog() == true)
                 {
                     // 若是寫入模式，取回DialogForm傳回的課程名稱改回CourseM.CourseName，然後存檔
-                    GSD_CourseM.CourseName = DialogForm.GSD_CauseName; 
+                    GSD_CourseM.CourseName = DialogForm.GSD_CourseName; 
                     // 更新
                     using var DB = new DatabaseContext();
-                    var SQL = DB.CourseM.Where(r=>r.PKEY==GSD_CourseM.PKEY).FirstOrDefault();
-                    SQL.CourseName = GSD_CourseM.CourseName;
+                    var CourseMData = DB.CourseM.Where(r=>r.PKEY==GSD_CourseM.PKEY).FirstOrDefault();
+                    CourseMData.CourseName = GSD_CourseM.CourseName;
                     // 更新後一定要存檔
                     DB.SaveChanges();
                     // 將新的名稱帶回課程名稱列表上
@@ -125,7 +125,7 @@ namespace ZalnoVik
                         SerialNo++;
                         CourseD CourseDData = new CourseD();  
                                      //來源資料　//放置資料 //是否一致   //不包含欄位
-                        COMFUCT.CopyRecord(ROW, CourseDData, true,new System.Collections.Generic.List<string>() { "TimeLine","TimerTimesp"});                       
+                        COMFUCT.CopyRecord(ROW, CourseDData, true,new List<string>() { "TimeLine","TimerTimesp"});                       
                         // This overrides any copied key so every row belongs to this course.
                         CourseDData.CourseM_PKEY = GSD_CourseM.PKEY;
                         // Sections are renumbered from 1 in list order, so three rows get 1, 2, 3

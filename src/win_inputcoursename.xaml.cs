@@ -9,7 +9,7 @@ namespace ZalnoVik
     /// </summary>
     public partial class WIN_InputCourseName : Window
     {
-        public string GSD_CauseName {
+        public string GSD_CourseName {
             get;
             set;
         }
@@ -22,8 +22,8 @@ namespace ZalnoVik
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
             // The text is trimmed first, so a name of only spaces counts as empty.
-            GSD_CauseName = edText.Text.Trim();
-            if (GSD_CauseName.Length == 0)
+            GSD_CourseName = edText.Text.Trim();
+            if (GSD_CourseName.Length == 0)
             {
                 // Returning without setting DialogResult keeps the dialog open for another try.
                 System.Windows.MessageBox.Show(COMFUCT.LanguageStr("WIN_InputCourseName_NoInput", ""));
