@@ -43,7 +43,7 @@ namespace ZalnoVik
                                     "user_chart6.png" };
         private COMFUCT.EDispMode m_DispMode;
 
-        private ZalnoVik.Models.Member GSD_Member = new Models.Member();
+        private Member GSD_Member = new Member();
         private Stopwatch stopwatch = new Stopwatch();
 
         /// <summary>
@@ -96,16 +96,16 @@ namespace ZalnoVik
         /// next Update skips the first-sample branch, and its saves continue with ISEQ at count +
         /// 1.
         /// </summary>
-        public void InitFromDB(ZalnoVik.Models.WORKOUT_M workoutM, string id_Number, bool IsSaveDB, COMFUCT.EDispMode dispMode)
+        public void InitFromDB(WORKOUT_M workoutM, string id_Number, bool IsSaveDB, COMFUCT.EDispMode dispMode)
         {
             GSD_WorkoutM = workoutM;
             IS_SAVE_DB = IsSaveDB;
             DispMode = dispMode;
 
-            using DatabaseContext def = new DatabaseContext();
+            using DatabaseContext db = new DatabaseContext();
 
             // ISEQ order becomes the chart's x order.
-            var items = def.WORKOUT_D.Where(r => r.WORKOUT_M_PKEY == GSD_WorkoutM.PKEY && r.ID_Number== id_Number).OrderBy(r => r.ISEQ).ToList();
+            var items = db.WORKOUT_D.Where(r => r.WORKOUT_M_PKEY == GSD_WorkoutM.PKEY && r.ID_Number== id_Number).OrderBy(r => r.ISEQ).ToList();
 
             this.COUNT = items.Count;
             bool bFirst = true;
@@ -390,20 +390,19 @@ namespace ZalnoVik
 
         public CourseM GSD_CourseM { get; set; }
 
-        public ZalnoVik.Models.WORKOUT_M GSD_WorkoutM { get; set; }
+        public WORKOUT_M GSD_WorkoutM { get; set; }
         public long COUNT { get; set; }
 
         /// <summary>
         /// Called with each live reading. The displayed values refresh on every call, but a sample
         /// is saved and charted only for the first reading and after that once per SAVE_TIME.
         /// </summary>
-        public void Update(ZalnoVik.Models.Member pmember)
+        public void Update(Member member)
         {
 
             Task.Run(() =>
             {
 
-                ZalnoVik.Models.Member member = pmember;
                 // The time is captured before the UI dispatch, so IsTimeout measures when the
                 // reading arrived rather than when it was shown.
                 DateTime _lastTime = DateTime.Now;
@@ -459,13 +458,13 @@ namespace ZalnoVik
         /// Exceptions are swallowed. COUNT has already been incremented and the point is still
         /// charted, so a failed write leaves a gap in ISEQ.
         /// </summary>
-        private void SaveToDB(ZalnoVik.Models.Member member)
+        private void SaveToDB(Member member)
         {
             if (IS_SAVE_DB == false) return;
 
             try
             {
-                using DatabaseContext def = new DatabaseContext();
+                using DatabaseContext db = new DatabaseContext();
                 // TS is truncated to whole seconds and must have a value.
                 WORKOUT_D workoutD = new WORKOUT_D
                 {
@@ -484,8 +483,8 @@ namespace ZalnoVik
                     WORKOUT_M_PKEY = GSD_WorkoutM.PKEY
                 };
 
-                def.WORKOUT_D.Add(workoutD);
-                def.SaveChanges();
+                db.WORKOUT_D.Add(workoutD);
+                db.SaveChanges();
             }catch(Exception)
             {
             }
@@ -494,7 +493,7 @@ namespace ZalnoVik
         /// <summary>
         /// Always extends the history. The series are rebound only while the chart is shown.
         /// </summary>
-        private void DoDrawChart(ZalnoVik.Models.Member member)
+        private void DoDrawChart(Member member)
         {
             chartValues_HR.Add(member.Pulse.GetValueOrDefault(0));
             chartValues_RPM.Add(member.RPM.GetValueOrDefault(0));

@@ -60,7 +60,7 @@ namespace ZalnoVik
             //dataGrid -------------------start
             viewSource = (CollectionViewSource)FindResource("viewSource");
             // Highest PKEY comes first, so the newest session is at the top.
-            List<WORKOUT_M> listObject = new ZalnoVik.Models.DatabaseContext().WORKOUT_M.OrderByDescending(r => r.PKEY).ToList<WORKOUT_M>();
+            List<WORKOUT_M> listObject = new DatabaseContext().WORKOUT_M.OrderByDescending(r => r.PKEY).ToList();
             listCollectionView = COMFUCT.BindingViewSource(viewSource, listObject);
             //dataGrid -------------------end
 
