@@ -336,11 +336,11 @@ namespace ZalnoVik
             set
             {
                 m_HR_TARGER = value;
-                DispDispBackground(m_HR_TARGER);
+                DispBackground(m_HR_TARGER);
             }
         }
 
-        private void DispDispBackground(int m_HR_TARGER)
+        private void DispBackground(int m_HR_TARGER)
         {
             // The index must be 0 to 6 to match the seven zone images.
             int dispZoneIndex = (CustTargetColor == 0) ? m_HR_TARGER : CustTargetColor;
@@ -492,7 +492,7 @@ namespace ZalnoVik
         }
 
 
-        private (bool sucess, bool isTiemout, string str) GetData(string str)
+        private (bool success, bool isTimeout, string str) GetData(string str)
         {
             if (IsTcpServer)
             {
@@ -543,7 +543,7 @@ namespace ZalnoVik
             }
         }
 
-        private (bool sucess, int charIdx, string str) GetData_format_HM10_10(string str, int s_idx)
+        private (bool success, int charIdx, string str) GetData_format_HM10_10(string str, int s_idx)
         {
             try
             {
@@ -573,7 +573,6 @@ namespace ZalnoVik
         //  net
         private void DoProcTcpDataTask(CancellationToken token)
         {
-            var TIMEOUT = Settings.Default.TIMEOUT;
             var POLLING_TIME = Settings.Default.POLLING_TIME;
 
             Stopwatch stopwatch = new Stopwatch();
@@ -606,8 +605,8 @@ namespace ZalnoVik
                     {
                         str = queue.Dequeue();
                     }
-                    (bool sucess, bool isTiemout, string str_data) = GetData(str);
-                    if (sucess)
+                    (bool success, bool isTimeout, string str_data) = GetData(str);
+                    if (success)
                     {
                         DecodeData(str_data);
                     }
@@ -657,7 +656,7 @@ namespace ZalnoVik
                 else
                 {
                     string str;
-                    bool IsTiemOut = false;
+                    bool IsTimeOut = false;
                     while (queue.Count > 0)
                     {
                         if (token.IsCancellationRequested)
@@ -668,24 +667,24 @@ namespace ZalnoVik
                         {
                             str = queue.Dequeue();
                         }
-                        (bool sucess, bool isTiemout, string str_data) = GetData(str);
-                        if (sucess)
+                        (bool success, bool isTimeout, string str_data) = GetData(str);
+                        if (success)
                         {
                             DecodeData(str_data);
                         }
-                        else if (isTiemout)
+                        else if (isTimeout)
                         {
-                            if (!IsTiemOut)
+                            if (!IsTimeOut)
                             {
-                                IsTiemOut = true;
+                                IsTimeOut = true;
                             }
                         }
                         Thread.Sleep(1);
                     }
 
-                    if (IsTiemOut)
+                    if (IsTimeOut)
                     {
-                        IsTiemOut = false;
+                        IsTimeOut = false;
                         SendCmd();
                     }
                     Thread.Sleep(POLLING_TIME);
@@ -731,7 +730,7 @@ namespace ZalnoVik
                 else
                 {
                     string str;
-                    bool IsTiemOut = false;
+                    bool IsTimeOut = false;
                     while (queue.Count > 0)
                     {
                         if (token.IsCancellationRequested)
@@ -750,16 +749,16 @@ namespace ZalnoVik
                             {
                                 break;
                             }
-                            (bool sucess, int n_idx, string str_data) = GetData_format_HM10_10(str, charidx);
+                            (bool success, int n_idx, string str_data) = GetData_format_HM10_10(str, charidx);
                             charidx = n_idx;
-                            if (sucess)
+                            if (success)
                             {
                                 DecodeData(str_data);
                                 // In this variant, any decoded packet in the batch triggers a new
                                 // query afterwards.
-                                if (!IsTiemOut)
+                                if (!IsTimeOut)
                                 {
-                                    IsTiemOut = true;
+                                    IsTimeOut = true;
                                 }
                             }
 
@@ -768,9 +767,9 @@ namespace ZalnoVik
                         Thread.Sleep(1);
                     }
 
-                    if (IsTiemOut)
+                    if (IsTimeOut)
                     {
-                        IsTiemOut = false;
+                        IsTimeOut = false;
                         SendCmd();
                     }
 
@@ -797,7 +796,7 @@ namespace ZalnoVik
             string Header = s[0];
             string PayLoad = s[1];
             string F1 = s[2];
-            string DEAD = s[3];
+            string MAC = s[3];
 
             if (Header.Length != 8)
             {
@@ -848,7 +847,7 @@ namespace ZalnoVik
             }
             int cs = 0;
             // The checksum covers the first 28 hex characters of PayLoad, read as 14 bytes, plus
-            // every byte of DEAD. The sum is compared with the 4-digit hex value at the end of
+            // every byte of MAC. The sum is compared with the 4-digit hex value at the end of
             // PayLoad with no masking, so it must match exactly. For example, byte values that add
             // up to 0x01F4 (500) need scs to be "01F4".
             for (int i = 0; i < 4 + 24; i = i + 2)
@@ -857,11 +856,11 @@ namespace ZalnoVik
                 cs = cs + x;
             }
 
-            // DEAD is read two characters at a time. If it has an odd length or a pair that is not
+            // MAC is read two characters at a time. If it has an odd length or a pair that is not
             // hex, Convert.ToInt32 throws, and DecodeData has no catch of its own.
-            for (int i = 0; i < DEAD.Length; i = i + 2)
+            for (int i = 0; i < MAC.Length; i = i + 2)
             {
-                int x = Convert.ToInt32(DEAD.Substring(i, 2), 16);
+                int x = Convert.ToInt32(MAC.Substring(i, 2), 16);
                 cs = cs + x;
             }
             if (cs != (int)_cs)
