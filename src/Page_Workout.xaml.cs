@@ -26,7 +26,7 @@ namespace ZalnoVik
         /// The zone shown. WORKOUT paints its picture behind the frame, and the page has no
         /// background of its own, so that picture shows through.
         /// </summary>
-        public int HR_TARGER { get; set; }
+        public int HR_TARGET { get; set; }
 
         /// <summary>
         /// Lays out one tile per rider. Layout 1 puts the riders in one row; the others make a

@@ -49,7 +49,7 @@ namespace ZalnoVik
 
 		List<UC_WorkoutItem3> itemList = new List<UC_WorkoutItem3>();
 		/// <summary>
-		/// Indexed by HR_TARGER or CustTargetColor, so whichever is used must stay within 0 to 6.
+		/// Indexed by HR_TARGET or CustTargetColor, so whichever is used must stay within 0 to 6.
 		/// </summary>
 		string[] zone = new string[7] { "target_0.png", "target_1.png", "target_2.png", "target_3.png", "target_4.png", "target_5.png", "target_6.png" };
 		object objectLock = new object();
@@ -122,8 +122,8 @@ namespace ZalnoVik
 			set
 			{
 				this.mCustTargetColor = value;
-				// Reassigning HR_TARGER redraws the background with the new override.
-				this.HR_TARGER = m_HR_TARGER;
+				// Reassigning HR_TARGET redraws the background with the new override.
+				this.HR_TARGET = m_HR_TARGET;
 			}
 			get
 			{
@@ -131,20 +131,20 @@ namespace ZalnoVik
 			}
 		}
 
-		int m_HR_TARGER;
-		public int HR_TARGER
+		int m_HR_TARGET;
+		public int HR_TARGET
 		{
 			set
 			{
-				this.m_HR_TARGER = value;
-				// A non-zero CustTargetColor overrides the zone; 0 means follow HR_TARGER.
-				int index = this.CustTargetColor == 0 ? this.m_HR_TARGER : this.CustTargetColor;
+				this.m_HR_TARGET = value;
+				// A non-zero CustTargetColor overrides the zone; 0 means follow HR_TARGET.
+				int index = this.CustTargetColor == 0 ? this.m_HR_TARGET : this.CustTargetColor;
 				string BackgroundPic = this.zone[index];
 				this.GRID_MAIN.Background = new ImageBrush(COMFUCT.LoadResourceImage2(BackgroundPic));
 			}
 			get
 			{
-				return this.m_HR_TARGER;
+				return this.m_HR_TARGET;
 			}
 		}
 
@@ -340,7 +340,7 @@ namespace ZalnoVik
 
 		public void UpdateTime(string sTime)
 		{
-			lbDuation.Content = sTime;
+			lbDuration.Content = sTime;
 		}
 
 		public bool IsDispComp { get; set; }

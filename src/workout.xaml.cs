@@ -41,7 +41,7 @@ namespace ZalnoVik
         private int GridCount;
 
         private int mCustTargetColor = 0;
-        private int m_HR_TARGER = 0;
+        private int m_HR_TARGET = 0;
         public int GSD_CourstD_INDEX { get; private set; } = 0;
 
         private List<CourseD> GSD_CourstD_List = new List<CourseD>();
@@ -323,7 +323,7 @@ namespace ZalnoVik
             set
             {
                 mCustTargetColor = value;
-                GSD_HR_TARGET = m_HR_TARGER;
+                GSD_HR_TARGET = m_HR_TARGET;
                 if (HasScreen2)
                 {
                     workoutScreen2.CustTargetColor = mCustTargetColor;
@@ -332,24 +332,24 @@ namespace ZalnoVik
         }
         public int GSD_HR_TARGET
         {
-            get { return m_HR_TARGER; }
+            get { return m_HR_TARGET; }
             set
             {
-                m_HR_TARGER = value;
-                DispBackground(m_HR_TARGER);
+                m_HR_TARGET = value;
+                DispBackground(m_HR_TARGET);
             }
         }
 
-        private void DispBackground(int m_HR_TARGER)
+        private void DispBackground(int m_HR_TARGET)
         {
             // The index must be 0 to 6 to match the seven zone images.
-            int dispZoneIndex = (CustTargetColor == 0) ? m_HR_TARGER : CustTargetColor;
+            int dispZoneIndex = (CustTargetColor == 0) ? m_HR_TARGET : CustTargetColor;
             var imageSource = zone[dispZoneIndex];
             GRID_MAIN.Background = new ImageBrush(COMFUCT.LoadResourceImage2(imageSource));
-            page_workout.HR_TARGER = dispZoneIndex;
+            page_workout.HR_TARGET = dispZoneIndex;
             if (HasScreen2)
             {
-                workoutScreen2.HR_TARGER = dispZoneIndex;
+                workoutScreen2.HR_TARGET = dispZoneIndex;
             }
         }
 
@@ -1293,7 +1293,7 @@ namespace ZalnoVik
                 string sTime = _sp.ToString(@"hh\:mm\:ss");
                 this.Dispatcher.Invoke(() =>
                 {
-                    lbDuation.Content = sTime;
+                    lbDuration.Content = sTime;
                     if (HasScreen2 && (workoutScreen2 != null))
                     {
                         try
