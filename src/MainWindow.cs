@@ -55,7 +55,7 @@ namespace ZalnoVik
         /// </summary>
         private int[] iUserCount = new int[] { 1, 2, 4, 9, 16, 25, 36, 49, 32, 50 };
 
-        private List<CourseD> GSD_CourstD_List = new List<CourseD>();
+        private List<CourseD> GSD_CourseD_List = new List<CourseD>();
         private bool isRefresh;
 
         public StepLineSeries GlineX;
@@ -404,7 +404,7 @@ namespace ZalnoVik
 
                 db.SaveChanges();
 
-                var win = new WORKOUT(strPortName, edGroup.Value.GetValueOrDefault(0), GSD_UserCount, GSD_ItemIndex, memberList, GSD_CourseM, GSD_CourstD_List, GSD_WorkoutM);
+                var win = new WORKOUT(strPortName, edGroup.Value.GetValueOrDefault(0), GSD_UserCount, GSD_ItemIndex, memberList, GSD_CourseM, GSD_CourseD_List, GSD_WorkoutM);
                 win.ShowDialog();
             }
             catch (Exception ex)
@@ -825,7 +825,7 @@ namespace ZalnoVik
             GSD_CourseM.PKEY = 0;
             GSD_CourseM.CourseName = "";
 
-            listViewSource2 = COMFUCT.BindingViewSource(viewSource2, GSD_CourstD_List);
+            listViewSource2 = COMFUCT.BindingViewSource(viewSource2, GSD_CourseD_List);
             listViewSource2.CurrentChanged += ListViewSource2_CurrentChanged;
         }
 
@@ -842,7 +842,7 @@ namespace ZalnoVik
             {
                 var item = (CourseD)listViewSource2.CurrentItem;
                 item.HR_Zone = 1;
-                item.SECTION = GSD_CourstD_List.Count;
+                item.SECTION = GSD_CourseD_List.Count;
             }
         }
 
@@ -865,9 +865,9 @@ namespace ZalnoVik
                 Dispatcher.Invoke(new Action(() =>
                 {
                     TimeSpan totTime = new TimeSpan();
-                    for (int i = 0; i < GSD_CourstD_List.Count; i++)
+                    for (int i = 0; i < GSD_CourseD_List.Count; i++)
                     {
-                        CourseD courseD = GSD_CourstD_List[i];
+                        CourseD courseD = GSD_CourseD_List[i];
 
                         // The first section starts at 00:00:00, and each later one starts one
                         // second after the previous end. For sections of 00:03:00 and 00:02:00
@@ -916,11 +916,11 @@ namespace ZalnoVik
                 // before that refresh completes.
                 IS_INIT = true;
                 GSD_CourseM = win.GSD_CourseM;
-                GSD_CourstD_List = win.GSD_ListCourseD;
+                GSD_CourseD_List = win.GSD_ListCourseD;
 
-                // GSD_CourstD_List is replaced here, so the view is rebuilt and CurrentChanged is
+                // GSD_CourseD_List is replaced here, so the view is rebuilt and CurrentChanged is
                 // attached to the new view.
-                listViewSource2 = COMFUCT.BindingViewSource(viewSource2, GSD_CourstD_List);
+                listViewSource2 = COMFUCT.BindingViewSource(viewSource2, GSD_CourseD_List);
                 listViewSource2.CurrentChanged += ListViewSource2_CurrentChanged;
 
                 RefreshDataGrid();
@@ -969,7 +969,7 @@ namespace ZalnoVik
 
             ChartValues<long> myChartValues = new ChartValues<long>();
             long last = -1;
-            foreach (var item in GSD_CourstD_List)
+            foreach (var item in GSD_CourseD_List)
             {
                 if (item.HR_Zone > 0 && item.HR_Zone <= 6)
                 {
@@ -1003,7 +1003,7 @@ namespace ZalnoVik
                 )
             {
                 // The list is cleared in place, so the bound view stays valid without rebinding.
-                GSD_CourstD_List.Clear();
+                GSD_CourseD_List.Clear();
                 COMFUCT.RefreshDataGrid(dataGrid2);
                 DoDrawChart();
             }
@@ -1011,7 +1011,7 @@ namespace ZalnoVik
 
         private void btnSave_Click(object sender, RoutedEventArgs e)
         {
-            if (GSD_CourstD_List.Count == 0)
+            if (GSD_CourseD_List.Count == 0)
             {
                 System.Windows.MessageBox.Show(COMFUCT.LanguageStr("NODATA", ""));
                 return;
@@ -1020,7 +1020,7 @@ namespace ZalnoVik
             WIN_CourseM win = new WIN_CourseM();
             win.Owner = (Window)this;
             win.DialogMode = WIN_CourseM.EDialogMode.Save;
-            win.GSD_ListCourseD = GSD_CourstD_List;
+            win.GSD_ListCourseD = GSD_CourseD_List;
             if (win.ShowDialog().GetValueOrDefault())
             {
                 System.Windows.MessageBox.Show("Save done.");

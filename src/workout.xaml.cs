@@ -42,9 +42,9 @@ namespace ZalnoVik
 
         private int mCustTargetColor = 0;
         private int m_HR_TARGET = 0;
-        public int GSD_CourstD_INDEX { get; private set; } = 0;
+        public int GSD_CourseD_INDEX { get; private set; } = 0;
 
-        private List<CourseD> GSD_CourstD_List = new List<CourseD>();
+        private List<CourseD> GSD_CourseD_List = new List<CourseD>();
 
         public CourseM GSD_CourseM { get; set; }
 
@@ -90,7 +90,7 @@ namespace ZalnoVik
             int ItemIndex,
             List<Member> memberList,
             CourseM courseM,
-            List<CourseD> courstD_List,
+            List<CourseD> courseD_List,
             WORKOUT_M workout_m)
         {
             InitializeComponent();
@@ -98,40 +98,40 @@ namespace ZalnoVik
             cts = new CancellationTokenSource();
 
             GSD_CourseM = courseM;
-            GSD_CourstD_List = courstD_List;
+            GSD_CourseD_List = courseD_List;
             GSD_WorkoutM = workout_m;
 
-            if (GSD_CourstD_List.Count > 0)
+            if (GSD_CourseD_List.Count > 0)
             {
                 IsCountDown = true;
                 this.lbSectionTime.Visibility = Visibility.Visible;
                 this.lbSection.Visibility = Visibility.Visible;
 
-                var TotalTime = GSD_CourstD_List.Sum(r => r.TIMER);
+                var TotalTime = GSD_CourseD_List.Sum(r => r.TIMER);
                 GSD_TotalTime = TimeSpan.FromSeconds(TotalTime);
 
-                for (int i = 0; i < GSD_CourstD_List.Count; i++)
+                for (int i = 0; i < GSD_CourseD_List.Count; i++)
                 {
-                    GSD_CourstD_List[i].Idx = i;
+                    GSD_CourseD_List[i].Idx = i;
                     if (i == 0)
                     {
                         // TS_TimerLine is each segment's end, as an offset from the session start,
                         // built on the previous segment's end. Only the first segment adds one
                         // extra second. With TimerTimesp values of 60 s and 120 s, the lines are
                         // 00:01:01 and 00:03:01.
-                        GSD_CourstD_List[i].TS_TimerLine = GSD_CourstD_List[i].TimerTimesp + TimeSpan.FromSeconds(1);
+                        GSD_CourseD_List[i].TS_TimerLine = GSD_CourseD_List[i].TimerTimesp + TimeSpan.FromSeconds(1);
                     }
                     else
                     {
-                        GSD_CourstD_List[i].TS_TimerLine = GSD_CourstD_List[i - 1].TS_TimerLine.Add(GSD_CourstD_List[i].TimerTimesp);
+                        GSD_CourseD_List[i].TS_TimerLine = GSD_CourseD_List[i - 1].TS_TimerLine.Add(GSD_CourseD_List[i].TimerTimesp);
                     }
                 }
 
-                GSD_CourstD_INDEX = 0;
+                GSD_CourseD_INDEX = 0;
                 // This first assignment runs while HasScreen2 is still false and before
                 // page_workout.Init. The repeat at the end of the constructor sends the zone to
                 // the initialised page and to the second screen once it exists.
-                GSD_HR_TARGET = (int)GSD_CourstD_List[GSD_CourstD_INDEX].HR_Zone;
+                GSD_HR_TARGET = (int)GSD_CourseD_List[GSD_CourseD_INDEX].HR_Zone;
             }
             else
             {
@@ -190,10 +190,10 @@ namespace ZalnoVik
 
             MainFrame.Navigate(page_workout);
 
-            if (GSD_CourstD_List.Count > 0)
+            if (GSD_CourseD_List.Count > 0)
             {
-                GSD_CourstD_INDEX = 0;
-                GSD_HR_TARGET = (int)GSD_CourstD_List[GSD_CourstD_INDEX].HR_Zone;
+                GSD_CourseD_INDEX = 0;
+                GSD_HR_TARGET = (int)GSD_CourseD_List[GSD_CourseD_INDEX].HR_Zone;
             }
         }
 
@@ -438,7 +438,7 @@ namespace ZalnoVik
             // MediaPlayer belongs to the UI thread, so it is driven through the dispatcher. Any
             // earlier cue is stopped first. An empty or missing file name leaves silence.
             this.Dispatcher.Invoke(() => {
-                string fname = GSD_CourstD_List[GSD_CourstD_INDEX].FILENAME;
+                string fname = GSD_CourseD_List[GSD_CourseD_INDEX].FILENAME;
                 if ((fname == null) || (fname.Length == 0))
                 {
                     mediaPlayer.Stop();
@@ -1285,7 +1285,7 @@ namespace ZalnoVik
         {
             GSD_StartTime = DateTime.Now;
             GSD_L_START = GSD_StartTime;
-            GSD_CourstD_INDEX = 0;
+            GSD_CourseD_INDEX = 0;
             while (!token.IsCancellationRequested)
             {
                 DateTime d_now = DateTime.Now;
@@ -1324,19 +1324,19 @@ namespace ZalnoVik
                         // The current segment is the first one whose end line is still after the
                         // elapsed time. This depends on the list being in Idx order with rising
                         // lines.
-                        var rec = GSD_CourstD_List.Where(r => r.TS_TimerLine.CompareTo(_sp) > 0).Take(1).First();
+                        var rec = GSD_CourseD_List.Where(r => r.TS_TimerLine.CompareTo(_sp) > 0).Take(1).First();
                         if (rec != null)
                         {
                             // The zone, background and audio cue change only when the segment
                             // index actually moves, not on every tick.
-                            if (rec.Idx != GSD_CourstD_INDEX)
+                            if (rec.Idx != GSD_CourseD_INDEX)
                             {
-                                GSD_CourstD_INDEX = (int)rec.Idx;
+                                GSD_CourseD_INDEX = (int)rec.Idx;
                                 GSD_L_START = d_now;
 
                                 this.Dispatcher.Invoke(() =>
                                 {
-                                    GSD_HR_TARGET = (int)GSD_CourstD_List[GSD_CourstD_INDEX].HR_Zone;
+                                    GSD_HR_TARGET = (int)GSD_CourseD_List[GSD_CourseD_INDEX].HR_Zone;
                                     // A segment change clears any zone chosen with the keys or the
                                     // HR button, so the course zone shows again.
                                     CustTargetColor = 0;
@@ -1352,7 +1352,7 @@ namespace ZalnoVik
 
                         if (!IS_WORKOUT_FINISH)
                         {
-                            var t = GSD_CourstD_List[GSD_CourstD_INDEX].TS_TimerLine - _sp;
+                            var t = GSD_CourseD_List[GSD_CourseD_INDEX].TS_TimerLine - _sp;
                             string str_lt = t.ToString(@"hh\:mm\:ss");
                             this.Dispatcher.Invoke(() =>
                             {
