@@ -24,33 +24,33 @@ namespace ZalnoVik
                 {
                     var ACourse = ((Models.CourseD)(((DataGridCell)value).DataContext));
 
-                    Brush InvalidBrush = new SolidColorBrush(Colors.White);
+                    Brush ZoneBrush = new SolidColorBrush(Colors.White);
                     if (ACourse.HR_Zone == 1)
                     {
-                        InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor1;
+                        ZoneBrush = COMFUCT.HR_Zone_BColor1;
                     }
                     else if (ACourse.HR_Zone == 2)
                     {
-                        InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor2;
+                        ZoneBrush = COMFUCT.HR_Zone_BColor2;
                     }
                     else if (ACourse.HR_Zone == 3)
                     {
-                        InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor3;
+                        ZoneBrush = COMFUCT.HR_Zone_BColor3;
                     }
                     else if (ACourse.HR_Zone == 4)
                     {
-                        InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor4;
+                        ZoneBrush = COMFUCT.HR_Zone_BColor4;
                     }
                     else if (ACourse.HR_Zone == 5)
                     {
-                        InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor5;
+                        ZoneBrush = COMFUCT.HR_Zone_BColor5;
                     }
                     else if (ACourse.HR_Zone == 6)
                     {
-                        InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor6;
+                        ZoneBrush = COMFUCT.HR_Zone_BColor6;
                     }
 
-                    return InvalidBrush;
+                    return ZoneBrush;
                 }
                 else
                 {
@@ -58,36 +58,36 @@ namespace ZalnoVik
                     // e.g. 2.5 gives zone 2 and 3.5 gives zone 4.
                     int? HRZone = System.Convert.ToInt32(value);
 
-                    Brush InvalidBrush = new SolidColorBrush(Colors.White);
+                    Brush ZoneBrush = new SolidColorBrush(Colors.White);
                     if (HRZone != null)
                     {
                         if (HRZone == 1)
                         {
-                            InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor1;
+                            ZoneBrush = COMFUCT.HR_Zone_BColor1;
                         }
                         else if (HRZone == 2)
                         {
-                            InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor2;
+                            ZoneBrush = COMFUCT.HR_Zone_BColor2;
                         }
                         else if (HRZone == 3)
                         {
-                            InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor3;
+                            ZoneBrush = COMFUCT.HR_Zone_BColor3;
                         }
                         else if (HRZone == 4)
                         {
-                            InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor4;
+                            ZoneBrush = COMFUCT.HR_Zone_BColor4;
                         }
                         else if (HRZone == 5)
                         {
-                            InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor5;
+                            ZoneBrush = COMFUCT.HR_Zone_BColor5;
                         }
                         else if (HRZone == 6)
                         {
-                            InvalidBrush = ZalnoVik.COMFUCT.HR_Zone_BColor6;
+                            ZoneBrush = COMFUCT.HR_Zone_BColor6;
                         }
                     }
 
-                    return InvalidBrush;
+                    return ZoneBrush;
                 }
             }
             catch (Exception)
