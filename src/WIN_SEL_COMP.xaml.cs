@@ -46,8 +46,8 @@ namespace ZalnoVik
 			}
 			for (int i = 0; i < GridCount; i++)
 			{
-				ColumnDefinition row = new ColumnDefinition();
-				this.GRID_MEMBER.ColumnDefinitions.Add(row);
+				ColumnDefinition column = new ColumnDefinition();
+				this.GRID_MEMBER.ColumnDefinitions.Add(column);
 			}
 			this.GRID_MEMBER.Children.Clear();
 			int memberIndex = -1;
@@ -55,7 +55,7 @@ namespace ZalnoVik
 			{
 				for (int j = 0; j < GridCount; j++)
 				{
-					var ckTeam1 = new CheckBox();
+					var ckMember = new CheckBox();
 					// The index advances before the bounds check, and the break ends the last,
 					// partly filled row once every member has a box.
 					memberIndex++;
@@ -63,16 +63,16 @@ namespace ZalnoVik
 					{
 						break;
 					}
-					ckTeam1.Content = this.memberList[memberIndex].ID_Number + "." + this.memberList[memberIndex].UserName;
-					ckTeam1.Tag = this.memberList[memberIndex];
-					this.GRID_MEMBER.Children.Add(ckTeam1);
-					ckTeam1.FontSize = 25;
-					ckTeam1.Foreground = Brushes.White;
-					ckTeam1.SetValue(Grid.ColumnProperty, j);
-					ckTeam1.SetValue(Grid.RowProperty, i);
-					ckTeam1.SetValue(Grid.VerticalAlignmentProperty, VerticalAlignment.Center);
-					ckTeam1.SetValue(Grid.HorizontalAlignmentProperty, HorizontalAlignment.Left);
-					this.list.Add(ckTeam1);
+					ckMember.Content = this.memberList[memberIndex].ID_Number + "." + this.memberList[memberIndex].UserName;
+					ckMember.Tag = this.memberList[memberIndex];
+					this.GRID_MEMBER.Children.Add(ckMember);
+					ckMember.FontSize = 25;
+					ckMember.Foreground = Brushes.White;
+					ckMember.SetValue(Grid.ColumnProperty, j);
+					ckMember.SetValue(Grid.RowProperty, i);
+					ckMember.SetValue(Grid.VerticalAlignmentProperty, VerticalAlignment.Center);
+					ckMember.SetValue(Grid.HorizontalAlignmentProperty, HorizontalAlignment.Left);
+					this.list.Add(ckMember);
 				}
 			}
 		}
