@@ -84,10 +84,10 @@ namespace ZalnoVik
 				col.Width = new GridLength(1, GridUnitType.Star);
 				this.Grid_Workout.ColumnDefinitions.Add(col);
 			}
-			double gridSpacing左 = Properties.Settings.Default.間距左;
-			double gridSpacing右 = Properties.Settings.Default.間距右;
-			double gridSpacing上 = Properties.Settings.Default.間距上;
-			double gridSpacing下 = Properties.Settings.Default.間距下;
+			double gridSpacingLeft = Properties.Settings.Default.間距左;
+			double gridSpacingRight = Properties.Settings.Default.間距右;
+			double gridSpacingTop = Properties.Settings.Default.間距上;
+			double gridSpacingBottom = Properties.Settings.Default.間距下;
 			// key is incremented before use, so the first tile gets memberList[userIndex + 1];
 			// e.g. userIndex -1 with gridCount 3 fills members 0 to 8. Tiles past the list end
 			// stay unassigned until AddItemList fills them.
@@ -98,7 +98,7 @@ namespace ZalnoVik
 				{
 					key++;
 					UC_WorkoutItem3 item = new UC_WorkoutItem3();
-					item.Margin = new Thickness(gridSpacing左, gridSpacing上, gridSpacing右, gridSpacing下);
+					item.Margin = new Thickness(gridSpacingLeft, gridSpacingTop, gridSpacingRight, gridSpacingBottom);
 
 					Grid.SetColumn(item, zj);
 					Grid.SetRow(item, zi);
