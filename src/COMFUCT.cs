@@ -197,11 +197,9 @@ namespace ZalnoVik
             int cnt = 0;
             Type srType = sr.GetType();
             PropertyInfo[] srProperties = srType.GetProperties();
-            _ = srType.GetCustomAttributes(false);
 
             Type drType = dr.GetType();
             PropertyInfo[] drProperties = drType.GetProperties();
-            _ = drType.GetCustomAttributes(false);
 
             foreach (PropertyInfo srProperty in srProperties)
             {

@@ -1018,7 +1018,7 @@ namespace ZalnoVik
             }
 
             WIN_CourseM win = new WIN_CourseM();
-            win.Owner = (Window)this;
+            win.Owner = this;
             win.DialogMode = WIN_CourseM.EDialogMode.Save;
             win.GSD_ListCourseD = GSD_CourseD_List;
             if (win.ShowDialog().GetValueOrDefault())
@@ -1088,7 +1088,7 @@ namespace ZalnoVik
         private void btnAnalysis_Click(object sender, RoutedEventArgs e)
         {
             var win = new WIN_WorkoutM();
-            win.Owner = (Window)this;
+            win.Owner = this;
             if (win.ShowDialog().GetValueOrDefault(false))
             {
                 var workoutM = win.GSD_WorkoutM;
@@ -1172,10 +1172,9 @@ namespace ZalnoVik
         /// <summary>
         /// 更新某一列的 HR_ZONE
         /// </summary>
-        private void Refresh_HR_Zond_DataGrid(CourseD item, int idx)
+        private void Refresh_HR_Zone_DataGrid(CourseD item, int idx)
         {
-            System.Windows.Controls.DataGridTemplateColumn col = col_HR_Zone2;
-            col.GetCellContent(item);
+            col_HR_Zone2.GetCellContent(item);
             // vHR_Zone takes the combo box index 0..5, whose items display the zones "1".."6".
             item.vHR_Zone = idx;
             RefreshDataGrid();
@@ -1204,7 +1203,7 @@ namespace ZalnoVik
             {
                 return;
             }
-            // isBusy is cleared only in Refresh_HR_Zond_DataGrid, after the dispatched update has
+            // isBusy is cleared only in Refresh_HR_Zone_DataGrid, after the dispatched update has
             // run.
             if (isBusy) { return; }  // 防止過快使用，而導致 NullRefenceException
 
@@ -1222,7 +1221,7 @@ namespace ZalnoVik
                 Dispatcher.Invoke(new Action(() =>
                 {
 
-                    Refresh_HR_Zond_DataGrid(item, idx);
+                    Refresh_HR_Zone_DataGrid(item, idx);
 
                     var cellInfo = new System.Windows.Controls.DataGridCellInfo(dataGrid2.CurrentItem, col_Filename);
                     dataGrid2.CurrentCell = cellInfo;
