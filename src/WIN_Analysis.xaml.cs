@@ -249,7 +249,7 @@ namespace ZalnoVik
                     .Where(r => r.Color == iHR_ZONE && r.Pulse > 0).ToList();
 
                 counts[iHR_ZONE] = list1.Count();
-                list_percentage[iHR_ZONE] = Math.Round((double)counts[iHR_ZONE] / (double)fullCount * 100d,1);
+                list_percentage[iHR_ZONE] = Math.Round((double)counts[iHR_ZONE] / fullCount * 100d,1);
             }
 
             this.Dispatcher.InvokeAsync(() =>

@@ -104,9 +104,9 @@ namespace ZalnoVik
 
             // FileMode.Create would overwrite, but GetExcelFilename only returns a path that did
             // not exist when checked.
-            using (FileStream sw = new FileStream(filename, FileMode.Create))
+            using (FileStream fs = new FileStream(filename, FileMode.Create))
             {
-                workbook.Write(sw);
+                workbook.Write(fs);
             }
         }
 
